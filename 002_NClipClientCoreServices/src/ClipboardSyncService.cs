@@ -61,6 +61,7 @@ public class ClipboardSyncService : IDisposable
         // A second Start while the loop is running does nothing; once it has finished, a fresh
         // token source and loop are created.
         if (_loopTask is { IsCompleted: false }) return;
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(externalToken);
         _loopTask = Task.Run(() => RunLoopAsync(_cts.Token));
     }
