@@ -57,7 +57,7 @@ public partial class SettingsWindow : Window
         {
             E2EStatusLabel.Text = "E2E 状態を取得できません: " + ex.Message;
             UnlockE2EButton.IsEnabled = false;
-            ReE2EButton.IsEnabled = false;
+            SetE2EButton.IsEnabled = false;
         }
     }
 
@@ -69,11 +69,11 @@ public partial class SettingsWindow : Window
         {
             E2EStatusLabel.Text = "未設定です。同期を開始するには E2E パスワードを設定してください。";
             UnlockE2EButton.Visibility = Visibility.Collapsed;
-            ReE2EButton.Content = "パスワードを設定";
+            SetE2EButton.Content = "パスワードを設定";
         }
         else
         {
-            ReE2EButton.Content = "パスワードを変更";
+            SetE2EButton.Content = "パスワードを変更";
             UnlockE2EButton.Visibility = Visibility.Visible;
             // Unlocked means a password is held in memory this session, not that it was checked
             // against the server just now.
@@ -90,13 +90,13 @@ public partial class SettingsWindow : Window
         }
     }
 
-    private async void ReE2EButton_Click(object sender, RoutedEventArgs e)
+    private async void SetE2EButton_Click(object sender, RoutedEventArgs e)
     {
         var dlg = new E2EPasswordDialog { Owner = this };
         dlg.Configure("E2E パスワード設定", "クリップボードを暗号化するパスワードを入力してください。", "保存");
         if (dlg.ShowDialog() != true) return;
 
-        ReE2EButton.IsEnabled = false;
+        SetE2EButton.IsEnabled = false;
         try
         {
             // The server only receives salt and verifier; the plain password stays in memory on
@@ -117,7 +117,7 @@ public partial class SettingsWindow : Window
         }
         finally
         {
-            ReE2EButton.IsEnabled = true;
+            SetE2EButton.IsEnabled = true;
         }
     }
 
