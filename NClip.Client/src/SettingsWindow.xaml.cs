@@ -49,8 +49,7 @@ public partial class SettingsWindow : Window
     {
         try
         {
-            var info = await App.Context.Api.GetE2EPasswordAsync();
-            _e2eInfo = info;
+            _e2eInfo = await App.Context.Api.GetE2EPasswordAsync();
             UpdateE2EStatus();
         }
         catch (Exception ex)
@@ -106,8 +105,7 @@ public partial class SettingsWindow : Window
             // The password is held before the refresh fetch, so if that fetch throws, the server
             // and memory already hold the new password even though the failure message is shown.
             App.Context.E2EPassword = dlg.Password;
-            var fresh = await App.Context.Api.GetE2EPasswordAsync();
-            _e2eInfo = fresh;
+            _e2eInfo = await App.Context.Api.GetE2EPasswordAsync();
             UpdateE2EStatus();
             MessageBox.Show("E2E パスワードを更新しました。", "NClip", MessageBoxButton.OK, MessageBoxImage.Information);
         }

@@ -19,8 +19,7 @@ public static class ClipboardPackageService
     {
         var json = JsonSerializer.SerializeToUtf8Bytes(payload, JsonOptions);
         var compressed = CompressionManager.Compress(json);
-        var encrypted = CryptoManager.Encrypt(compressed, password);
-        return encrypted;
+        return CryptoManager.Encrypt(compressed, password);
     }
 
     public static ClipboardPayload Unpack(byte[] encryptedPackage, string password)

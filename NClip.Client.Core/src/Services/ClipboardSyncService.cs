@@ -11,14 +11,14 @@ namespace NClip.Client.Core.Services;
 /// </summary>
 public class ClipboardSyncService : IDisposable
 {
-    /// <summary>
-    /// Records which uuids have been seen, so each item is delivered once per process; entries are
-    /// never removed and the byte value is unused.
-    /// </summary>
     private readonly ApiClient _api;
     private readonly Func<string?> _passwordSupplier;
     private readonly PendingUploadStore? _pendingUploads;
     private readonly TimeSpan _interval;
+    /// <summary>
+    /// Records which uuids have been seen, so each item is delivered once per process; entries are
+    /// never removed and the byte value is unused.
+    /// </summary>
     private readonly ConcurrentDictionary<string, byte> _knownUuids = new();
     private string _since;
     private CancellationTokenSource? _cts;
@@ -212,7 +212,7 @@ public class ClipboardSyncService : IDisposable
                 latest = meta.CreatedAt;
         }
         if (!string.IsNullOrEmpty(latest))
-            _since = latest!;
+            _since = latest;
     }
 
     /// <summary>

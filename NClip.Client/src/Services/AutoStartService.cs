@@ -31,7 +31,7 @@ public static class AutoStartService
             using var key = Registry.CurrentUser.OpenSubKey(RunKeyPath, writable: false);
             var v = key?.GetValue(AppValueName) as string;
             // An empty string value counts as disabled.
-            return v is not null && !string.IsNullOrEmpty(v);
+            return !string.IsNullOrEmpty(v);
         }
         catch { return false; }
     }
